@@ -215,6 +215,7 @@ namespace LibUsbComm
                     Thread.Sleep(ssleeptime);
                     iTime++;
                 } while (iTime <= 5);
+                _curAccessUSB.CloseDevice();
                 UnLock();
                 return bOk;
             }
@@ -299,10 +300,12 @@ namespace LibUsbComm
                 {
                     if (bOk1)
                     {
+                        _curAccessUSB.CloseDevice();
                         UnLock();
                         return true;
                     }
                 }
+                _curAccessUSB.CloseDevice();
                 UnLock();
                 return false;
             }
