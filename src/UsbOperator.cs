@@ -296,16 +296,15 @@ namespace LibUsbComm
                         iTime++;
                     } while (iTime <= 5);
                 }
+                _curAccessUSB.CloseDevice();
                 if (bOk)
                 {
                     if (bOk1)
                     {
-                        _curAccessUSB.CloseDevice();
                         UnLock();
                         return true;
                     }
                 }
-                _curAccessUSB.CloseDevice();
                 UnLock();
                 return false;
             }
