@@ -45,7 +45,7 @@ namespace LibUsbComm
                     do
                     {
                         _curAccessUSB.WriteFile(buffer);
-                        Thread.Sleep(ssleeptime);
+                        Thread.Sleep(_sleepTime);
                         _curAccessUSB.ReadFile(ref TempBytes);
                         // A reply is accepted only when it carries the answer marker and echoes
                         // this chunk's index, so a stale reply to another chunk is ignored and the
@@ -145,7 +145,7 @@ namespace LibUsbComm
                     do
                     {
                         _curAccessUSB.WriteFile(tlist[i]);
-                        Thread.Sleep(ssleeptime);
+                        Thread.Sleep(_sleepTime);
                         _curAccessUSB.ReadFile(ref TempBytes);
                         // The device acknowledges a write by echoing the packet with its marker
                         // swapped (0xFD sent, 0xDF expected). The comparison starts at byte 1, so
@@ -195,7 +195,7 @@ namespace LibUsbComm
                 byte[] buffer = new byte[] { 0x10, 0xFA, 0xBB, 0xFA, 0xFA, 0xFA, 0xFA, 0xFA };
 
                 _curAccessUSB.WriteFile(buffer);
-                Thread.Sleep(ssleeptime);
+                Thread.Sleep(_sleepTime);
 
                 do
                 {
@@ -212,7 +212,7 @@ namespace LibUsbComm
                         break;
                     }
                     _curAccessUSB.WriteFile(buffer);
-                    Thread.Sleep(ssleeptime);
+                    Thread.Sleep(_sleepTime);
                     iTime++;
                 } while (iTime <= 5);
                 _curAccessUSB.CloseDevice();
@@ -252,7 +252,7 @@ namespace LibUsbComm
                     buffer1[i + 3] = tArrbyte[i];
                 }
                 _curAccessUSB.WriteFile(buffer);
-                Thread.Sleep(ssleeptime);
+                Thread.Sleep(_sleepTime);
                 do
                 {
                     _curAccessUSB.ReadFile(ref TempBytes);
@@ -264,7 +264,7 @@ namespace LibUsbComm
                         break;
                     }
                     _curAccessUSB.WriteFile(buffer);
-                    Thread.Sleep(ssleeptime);
+                    Thread.Sleep(_sleepTime);
                     iTime++;
                 } while (iTime <= 5);
                 // The second half is sent only after the first half is acknowledged. Success needs
@@ -282,7 +282,7 @@ namespace LibUsbComm
                         buffer1next[i - 2] = tArrbyte[i];
                     }
                     _curAccessUSB.WriteFile(buffernext);
-                    Thread.Sleep(ssleeptime);
+                    Thread.Sleep(_sleepTime);
                     do
                     {
                         _curAccessUSB.ReadFile(ref TempBytes);
@@ -292,7 +292,7 @@ namespace LibUsbComm
                             break;
                         }
                         _curAccessUSB.WriteFile(buffernext);
-                        Thread.Sleep(ssleeptime);
+                        Thread.Sleep(_sleepTime);
                         iTime++;
                     } while (iTime <= 5);
                 }
@@ -439,6 +439,6 @@ namespace LibUsbComm
         /// <summary>
         /// Delay in milliseconds between sending a packet and reading the reply.
         /// </summary>
-        private int ssleeptime = 50;
+        private int _sleepTime = 50;
     }
 }
