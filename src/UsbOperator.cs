@@ -150,7 +150,7 @@ namespace LibUsbComm
                         // The device acknowledges a write by echoing the packet with its marker
                         // swapped (0xFD sent, 0xDF expected). The comparison starts at byte 1, so
                         // byte 0 is not checked.
-                        if (BeComPare(tlist[i], TempBytes, 1))
+                        if (BytesMatch(tlist[i], TempBytes, 1))
                         {
                             bWritten = true;
                             break;
@@ -258,7 +258,7 @@ namespace LibUsbComm
                     _curAccessUSB.ReadFile(ref TempBytes);
                     // Exact match of all 8 bytes, including the 0x10 lead byte, against the
                     // expected acknowledgement.
-                    if (BeComPare(buffer1, TempBytes))
+                    if (BytesMatch(buffer1, TempBytes))
                     {
                         bOk = true;
                         break;
@@ -286,7 +286,7 @@ namespace LibUsbComm
                     do
                     {
                         _curAccessUSB.ReadFile(ref TempBytes);
-                        if (BeComPare(buffer1next, TempBytes))
+                        if (BytesMatch(buffer1next, TempBytes))
                         {
                             bOk1 = true;
                             break;
@@ -331,7 +331,7 @@ namespace LibUsbComm
         /// Arrays match when their lengths agree, the marker at iPos is one of the accepted pairs,
         /// and every byte after the marker is equal. Bytes before iPos are ignored.
         /// </summary>
-        private bool BeComPare(byte[] Arr1, byte[] Arr2, int iPos)
+        private bool BytesMatch(byte[] Arr1, byte[] Arr2, int iPos)
         {
             if (Arr1.Length != Arr2.Length)
             {
@@ -376,7 +376,7 @@ namespace LibUsbComm
             return true;
         }
 
-        private static bool BeComPare(byte[] Arr1, byte[] Arr2)
+        private static bool BytesMatch(byte[] Arr1, byte[] Arr2)
         {
             if (Arr1.Length != Arr2.Length)
             {
