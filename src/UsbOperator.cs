@@ -86,7 +86,7 @@ namespace LibUsbComm
                 UnLock();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Every path releases the named mutex taken at the start. A thrown exception
                 // becomes a false result rather than propagating.
@@ -167,7 +167,7 @@ namespace LibUsbComm
                 UnLock();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 UnLock();
                 return false;
@@ -219,7 +219,7 @@ namespace LibUsbComm
                 UnLock();
                 return bOk;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 UnLock();
                 return false;
@@ -308,7 +308,7 @@ namespace LibUsbComm
                 UnLock();
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 UnLock();
                 return false;
